@@ -412,8 +412,8 @@ namespace Agent.Modules
         }
 
         /// <summary>
-        /// Expects appPath as buildsPath\App\Branch\...; a shorter path makes the index into the
-        /// split parts throw.
+        /// Expects appPath as buildsPath/App/Branch/... with the platform's directory separator; a
+        /// shorter path makes the index into the split parts throw.
         /// </summary>
         private static List<Tuple<string, string>> GetLogsPaths(string appPath, string buildsPath, string version, string exeName, out List<string> crashesDirs, bool includeCrashes = true, bool onlyLatestLogs = true)
         {
@@ -428,8 +428,8 @@ namespace Agent.Modules
             
             // Replace is case sensitive, so a differently cased builds path is left in and app and
             // branch come out wrong.
-            var appPathWithoutBuildsPath = appPath.Replace(buildsPath + "\\", "");
-            var appPathPartials = appPathWithoutBuildsPath.Split('\\');
+            var appPathWithoutBuildsPath = appPath.Replace(buildsPath + Path.DirectorySeparatorChar, "");
+            var appPathPartials = appPathWithoutBuildsPath.Split(Path.DirectorySeparatorChar);
             var appName = appPathPartials[0];
             var appBranchName = appPathPartials[1];
             var pathAppBuildNameDir = Path.Combine(buildsPath, appName, appBranchName);

@@ -1,0 +1,9 @@
+namespace Agent.Models
+{
+    public enum StartProcessError
+    {
+        NoError,
+        CannotStartProcess,
+        CallingInternalError
+    }
+}

@@ -1,0 +1,9 @@
+namespace Agent.Modules.SteamVR
+{
+    /// <summary>
+    /// Handed to CommonProcessBehaviour, which calls nothing on it yet.
+    /// </summary>
+    public class SteamVRService
+    {
+    }
+}
