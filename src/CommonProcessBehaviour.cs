@@ -78,7 +78,7 @@ namespace Agent.Modules
 
             try
             {
-                Process.GetProcessById(pid);
+                Process.GetProcessById(pid).Dispose();
             }
             catch (ArgumentException)
             {
@@ -95,7 +95,7 @@ namespace Agent.Modules
             try
             {
                 log.Information("Prepare to start process " + pd.AppName + " " + pd.Path);
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo.UseShellExecute = false;
                 // Runs the game from its own folder so paths relative to the executable resolve.
                 process.StartInfo.WorkingDirectory =
@@ -208,13 +208,18 @@ namespace Agent.Modules
         }
 
         /// <summary>
-        /// Uses WMI because Process has no parent-child query. GetProcessById throws if a child
-        /// exits between the query and the lookup, failing the whole kill.
+        /// Uses WMI because Process has no parent-child query. A child that exits between the query
+        /// and the lookup is skipped, so the rest of the tree is still killed.
         /// </summary>
         private static IList<Process> GetChildProcesses(Process process) => new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}")
             .Get()
             .Cast<ManagementObject>()
-            .Select(mo => Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
+            .Select(mo =>
+            {
+                try { return Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])); }
+                catch (ArgumentException) { return null; }
+            })
+            .Where(child => child != null)
             .ToList();
 
         /// <summary>
@@ -290,6 +295,11 @@ namespace Agent.Modules
 
                 if (pd != null)
                 {
+                    // Dropped here as Stop does, so a later Stop or Restart does not upload the
+                    // logs again.
+                    appProcessInfo.OnProcessStopped -= OnProcessStopped;
+                    appProcessInfo.Dispose();
+                    _processWatchers.Remove(pd);
                     try
                     {
                         pd.IsRun = false;

@@ -17,6 +17,10 @@ namespace Agent.Modules
         public IDictionary<Guid, ProcessDescriptor> Processes { get; }= new Dictionary<Guid, ProcessDescriptor>();
         private readonly IDictionary<String, ProcessDescriptor> _processesByName = new Dictionary<String, ProcessDescriptor>();
         private readonly object _registry = new object();
+        /// <summary>
+        /// The lock Add, Remove and Update take; held by callers that enumerate Processes.
+        /// </summary>
+        internal object SyncRoot => _registry;
         private readonly SettingsService _settingsService;
         private readonly ILogger log = Log.ForContext(typeof(ProcessRegistry));
         
@@ -59,12 +63,15 @@ namespace Agent.Modules
         }
 
         /// <summary>
-        /// Adds or replaces in both maps without failing on a missing entry.
+        /// Adds or replaces in both maps without failing on a missing entry; an entry with the same
+        /// name under another GUID is replaced in both.
         /// </summary>
         public void Update(ProcessDescriptor pd)
         {
             lock (_registry)
             {
+                if (_processesByName.TryGetValue(pd.Name, out ProcessDescriptor sameName))
+                    Processes.Remove(sameName.GUID);
                 _processesByName[pd.Name] = pd;
                 Processes[pd.GUID] = pd;
             }

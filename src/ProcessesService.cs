@@ -55,7 +55,7 @@ namespace Agent.Modules
         {
             try
             {
-                Process.GetProcessById(pid);
+                Process.GetProcessById(pid).Dispose();
             }
             catch (ArgumentException)
             {
@@ -73,7 +73,9 @@ namespace Agent.Modules
 
             // Only session instances with the same name block a new start; dead ones are dropped
             // from the registry here.
-            var sessionInstances = _registry.Processes.Values.Where(pr => pr.IsSessionInstance && pr.Name == pd.Name).ToList();
+            List<ProcessDescriptor> sessionInstances;
+            lock (_registry.SyncRoot)
+                sessionInstances = _registry.Processes.Values.Where(pr => pr.IsSessionInstance && pr.Name == pd.Name).ToList();
             log.Information("Check launched processes");
             foreach (var instance in sessionInstances)
             {
@@ -129,6 +131,8 @@ namespace Agent.Modules
         {
             var behaviorModifications = GetProcessBehaviour(pd);
             var res = behaviorModifications.Restart(pd);
+            // The restarted game runs under a new PID, which an agent restart must find.
+            SaveProcessDescriptor(res);
             ProcessLogger.LogProcess("RestartProcess", res);
             return res;
         }

@@ -52,7 +52,9 @@ namespace Agent.Modules.VNC
 
             try
             {
-                _webSocketPortTemporaryPID = CreateProgramInstance(_webSocketPortTemporary);
+                // Kept when an earlier call started it and then failed on the permanent proxy.
+                if (_webSocketPortTemporaryPID == 0)
+                    _webSocketPortTemporaryPID = CreateProgramInstance(_webSocketPortTemporary);
 
                 _webSocketPortPermanentPID = CreateProgramInstance(_webSocketPortPermanent);
 
@@ -67,7 +69,7 @@ namespace Agent.Modules.VNC
 
         public int CreateProgramInstance(int port)
         {
-            Process scrcpy = new Process();
+            using Process scrcpy = new Process();
             scrcpy.StartInfo.FileName = _websockifyPath;
             scrcpy.StartInfo.Arguments = $"{port} 127.0.0.1:{_vncPort}";
             scrcpy.Start();
@@ -116,7 +118,7 @@ namespace Agent.Modules.VNC
         {
             try
             {
-                Process.GetProcessById(pid);
+                Process.GetProcessById(pid).Dispose();
             }
             catch (ArgumentException)
             {

@@ -79,6 +79,7 @@ namespace Agent.Tests
             Assert.Equal(first.GUID, restarted.GUID);
             TestRoot.WaitFor(() => !CommonProcessBehaviour.IsRunning(first.PID));
             Assert.True(CommonProcessBehaviour.IsRunning(restarted.PID));
+            Assert.Equal(restarted.PID, new ProcessRegistry(new SettingsService(root.ConfigRoot)).ByName("Game").PID);
         }
 
         [Fact]
