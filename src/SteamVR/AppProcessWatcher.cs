@@ -39,6 +39,8 @@ namespace Agent.Modules.SteamVR
             var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Model.ExePath));
             var wasRunning = Model.ProcessId != null;
             Model.ProcessId = processes.FirstOrDefault()?.Id;
+            foreach (var process in processes)
+                process.Dispose();
             if (wasRunning && Model.ProcessId == null)
                 OnProcessStopped?.Invoke(this, EventArgs.Empty);
         }
