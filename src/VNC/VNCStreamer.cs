@@ -4,7 +4,6 @@ using Serilog;
 using System;
 using System.Diagnostics;
 using Timer = System.Timers.Timer;
-using ProcessService = Agent.Modules.ProcessesService;
 
 namespace Agent.Modules.VNC
 {
@@ -19,7 +18,7 @@ namespace Agent.Modules.VNC
         /// Static, so every instance shares one timer; SetTimer disposes the previous one.
         /// </summary>
         static Timer _timer;
-        private readonly ProcessService _processesService;
+        private readonly ProcessesService _processesService;
 
         private bool _enable;
         private string _websockifyPath;
@@ -69,11 +68,11 @@ namespace Agent.Modules.VNC
 
         public int CreateProgramInstance(int port)
         {
-            using Process scrcpy = new Process();
-            scrcpy.StartInfo.FileName = _websockifyPath;
-            scrcpy.StartInfo.Arguments = $"{port} 127.0.0.1:{_vncPort}";
-            scrcpy.Start();
-            return scrcpy.Id;
+            using Process proxy = new Process();
+            proxy.StartInfo.FileName = _websockifyPath;
+            proxy.StartInfo.Arguments = $"{port} 127.0.0.1:{_vncPort}";
+            proxy.Start();
+            return proxy.Id;
         }
 
         private void SetTimer()
