@@ -38,7 +38,7 @@ namespace Agent.Modules
         private readonly ProcessRegistry _registry;
         private readonly SettingsService _settingsService;
         private readonly SteamVRService _vrService;
-        private readonly Agent.Modules.SteamVR.SteamVRProcessInfo _steamVRProcessInfo;
+        private readonly SteamVRProcessInfo _steamVRProcessInfo;
         private readonly ProcessesService _processesService;
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Agent.Modules
             // A restart happens only when the stop reported no error and no error text; otherwise
             // the stop result is returned unchanged.
             if (stopResult.Error == StartProcessError.NoError && string.IsNullOrEmpty(stopResult.ErrorText))
-                return Start(stopResult?.ProcessDescriptor);
+                return Start(stopResult.ProcessDescriptor);
 
             return stopResult;
         }
@@ -143,10 +143,10 @@ namespace Agent.Modules
                 // and exits are not reported.
                 if (startWatcher)
                 {
-                    var appProcessInfo = new AppProcessWatcher(pd.Path);
+                    var processWatcher = new AppProcessWatcher(pd.Path);
                     
-                    appProcessInfo.OnProcessStopped += OnProcessStopped;
-                    _processWatchers[pd] = appProcessInfo;
+                    processWatcher.OnProcessStopped += OnProcessStopped;
+                    _processWatchers[pd] = processWatcher;
                 }
                 
                 return new StartProcessResult()
@@ -187,11 +187,11 @@ namespace Agent.Modules
 
             foreach (var childProcess in childProcesses)
             {
-                var childPid = (long)childProcess.Id;
+                var childPid = childProcess.Id;
 
                 // Read for each child so the SteamVR process is spared even when the game spawned
                 // it.
-                long? vrPid = (long?)_steamVRProcessInfo.Watcher.Model.ProcessId;
+                var vrPid = _steamVRProcessInfo.Watcher.Model.ProcessId;
 
                 if (childPid == vrPid)
                 {
@@ -287,18 +287,18 @@ namespace Agent.Modules
         /// </summary>
         private void OnProcessStopped(object sender, EventArgs e)
         {
-            var appProcessInfo = sender as AppProcessWatcher;
-            if (appProcessInfo != null && appProcessInfo.Model?.ExePath != null)
+            var processWatcher = sender as AppProcessWatcher;
+            if (processWatcher != null && processWatcher.Model?.ExePath != null)
             {
                 // Linear search by watcher; pd is null if Stop already removed the entry.
-                var pd = _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo).Key;
+                var pd = _processWatchers.FirstOrDefault(pair => pair.Value == processWatcher).Key;
 
                 if (pd != null)
                 {
                     // Dropped here as Stop does, so a later Stop or Restart does not upload the
                     // logs again.
-                    appProcessInfo.OnProcessStopped -= OnProcessStopped;
-                    appProcessInfo.Dispose();
+                    processWatcher.OnProcessStopped -= OnProcessStopped;
+                    processWatcher.Dispose();
                     _processWatchers.Remove(pd);
                     try
                     {
@@ -381,7 +381,7 @@ namespace Agent.Modules
 
                 // Crash folders are deleted only after a successful upload, so a failed upload
                 // keeps them for the next run.
-                if ((await downloader.UploadFile(targetPath, logFileName, logFileFullName, cts.Token)))
+                if (await downloader.UploadFile(targetPath, logFileName, logFileFullName, cts.Token))
                 {
                     if (crashesPaths?.Count > 0)
                     {
@@ -431,7 +431,7 @@ namespace Agent.Modules
             var logsDir = "Logs";
             var crashesDir = "Crashes";
             var savedDir = "Saved";
-            var win64 = "WindowsServer";
+            var winServer = "WindowsServer";
             var winNoEditor = "WindowsNoEditor";
 
             var logPaths = new List<Tuple<string, string>>();
@@ -453,10 +453,10 @@ namespace Agent.Modules
             if(isServer)
                 exeName = exeName.Replace("Server", "");
 
-            var pathWin64 = Path.Combine(pathAppBuildNameDir, win64, exeName, savedDir);
+            var pathWinServer = Path.Combine(pathAppBuildNameDir, winServer, exeName, savedDir);
             var pathNoEdit = Path.Combine(pathAppBuildNameDir, winNoEditor, exeName, savedDir);
 
-            var winServerLogs = Path.Combine(pathWin64, logsDir);
+            var winServerLogs = Path.Combine(pathWinServer, logsDir);
             var winNoEditorLogs = Path.Combine(pathNoEdit, logsDir);
 
             var directoryWinLogsInfo = new DirectoryInfo(winServerLogs);
@@ -468,11 +468,11 @@ namespace Agent.Modules
                 {
                     // Only the newest file by write time is taken from each logs folder.
                     if (onlyLatestLogs)
-                        logPaths.Add(new Tuple<string, string>(win64 + "\\" + logsDir, files.OrderByDescending(f => f.LastWriteTime).First().FullName));
+                        logPaths.Add(new Tuple<string, string>(winServer + "\\" + logsDir, files.OrderByDescending(f => f.LastWriteTime).First().FullName));
                     else
                     {
                         foreach (var file in files)
-                            logPaths.Add(new Tuple<string, string>(win64 + "\\" + logsDir, file.FullName));
+                            logPaths.Add(new Tuple<string, string>(winServer + "\\" + logsDir, file.FullName));
                     }
                 }
             }
@@ -497,7 +497,7 @@ namespace Agent.Modules
             // Crash folders are read only from the server or client tree, based on the exe name.
             if (includeCrashes)
             {
-                var winServerCrashes = Path.Combine(pathWin64, crashesDir);
+                var winServerCrashes = Path.Combine(pathWinServer, crashesDir);
                 var winNoEditorCrashes = Path.Combine(pathNoEdit, crashesDir);
 
                 if (isServer)
@@ -512,7 +512,7 @@ namespace Agent.Modules
                             var crashFiles = crashDir.GetFiles();
                             foreach (var crashFile in crashFiles)
                             {
-                                logPaths.Add(new Tuple<string, string>($"{win64}\\{crashesDir}\\{crashDir.Name}", crashFile.FullName));
+                                logPaths.Add(new Tuple<string, string>($"{winServer}\\{crashesDir}\\{crashDir.Name}", crashFile.FullName));
                             }
 
                         }
