@@ -47,7 +47,7 @@ namespace Agent.Modules
             return _behaviors.GetValueOrDefault(pd.Name, _defaultBehaviour);
         }
 
-        public ProcessDescriptor ByName(string Name) => _registry.ByName(Name);
+        public ProcessDescriptor ByName(string name) => _registry.ByName(name);
 
         public ProcessDescriptor ByGUID(Guid guid) => _registry.ByGUID(guid);
 
@@ -129,8 +129,7 @@ namespace Agent.Modules
 
         public StartProcessResult RestartProcess(ProcessDescriptor pd, bool startWatcher=true)
         {
-            var behaviorModifications = GetProcessBehaviour(pd);
-            var res = behaviorModifications.Restart(pd);
+            var res = GetProcessBehaviour(pd).Restart(pd);
             // The restarted game runs under a new PID, which an agent restart must find.
             SaveProcessDescriptor(res);
             ProcessLogger.LogProcess("RestartProcess", res);
@@ -163,7 +162,7 @@ namespace Agent.Modules
             // "*" stands in for a path separator so the path can travel in a single URL segment.
             path = path.Replace("*", "/");
             string baseFullPath = Path.GetFullPath(string.IsNullOrEmpty(buildsPath) ? "." : buildsPath);
-            string pathToGame = Path.GetFullPath(System.IO.Path.Combine(baseFullPath, path));
+            string pathToGame = Path.GetFullPath(Path.Combine(baseFullPath, path));
             string basePrefix = Path.EndsInDirectorySeparator(baseFullPath)
                 ? baseFullPath
                 : baseFullPath + Path.DirectorySeparatorChar;
@@ -222,11 +221,11 @@ namespace Agent.Modules
                     {
                         // Falls back to taskkill with /T, which also ends the process tree.
                         var args = $"/F /pid {processId} /T";
-                        var proc = new ProcessStartInfo(TaskKillPath, args)
+                        var startInfo = new ProcessStartInfo(TaskKillPath, args)
                         {
                             WindowStyle = ProcessWindowStyle.Hidden
                         };
-                        Process.Start(proc);
+                        Process.Start(startInfo);
                     }
                     catch (System.Exception ex1)
                     {
