@@ -16,11 +16,11 @@ namespace Agent.Modules
     {
         public IDictionary<Guid, ProcessDescriptor> Processes { get; }= new Dictionary<Guid, ProcessDescriptor>();
         private readonly IDictionary<String, ProcessDescriptor> _processesByName = new Dictionary<String, ProcessDescriptor>();
-        private readonly object _registry = new object();
+        private readonly object _lock = new object();
         /// <summary>
         /// The lock Add, Remove and Update take; held by callers that enumerate Processes.
         /// </summary>
-        internal object SyncRoot => _registry;
+        internal object SyncRoot => _lock;
         private readonly SettingsService _settingsService;
         private readonly ILogger log = Log.ForContext(typeof(ProcessRegistry));
         
@@ -29,11 +29,11 @@ namespace Agent.Modules
             _settingsService = settingsService;
             //Читаем все файлы с сохраненными результатами старта процессов
 
-            var lProcessActive = FindPdInSavedFiles();
+            var savedProcesses = FindPdInSavedFiles();
 
             // Reloads only descriptors whose PID is still running under the same exe name, so a
             // reused PID of another program is skipped.
-            foreach (var pd in lProcessActive)
+            foreach (var pd in savedProcesses)
             {
                 if (CheckProcessIsActive(pd.PID, pd.Path))
                 {
@@ -46,7 +46,7 @@ namespace Agent.Modules
 
         public void Add(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 Processes.Add(pd.GUID, pd);
                 _processesByName.Add(pd.Name, pd);
@@ -55,7 +55,7 @@ namespace Agent.Modules
 
         public void Remove(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 Processes.Remove(pd.GUID);
                 _processesByName.Remove(pd.Name);
@@ -68,7 +68,7 @@ namespace Agent.Modules
         /// </summary>
         public void Update(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 if (_processesByName.TryGetValue(pd.Name, out ProcessDescriptor sameName))
                     Processes.Remove(sameName.GUID);
@@ -102,8 +102,8 @@ namespace Agent.Modules
                 {
                     continue;
                 }
-                StreamReader re = new StreamReader(item);
-                string input = re.ReadToEnd();
+                StreamReader reader = new StreamReader(item);
+                string input = reader.ReadToEnd();
 
                 try
                 {
@@ -116,7 +116,7 @@ namespace Agent.Modules
                 }
                 finally
                 {
-                    re.Close();
+                    reader.Close();
                 }
             }
             return processDescriptors;
