@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Agent.Tests
 {
-    public class ProcessJobsTests
+    public class ProcessesServiceTests
     {
         [Fact]
         public void Start_RunsGameFromItsFolderWithArgsAndRegistersIt()
